@@ -230,59 +230,63 @@ namespace Cdig
             RSA rsa = null;
             try { rsa = c.GetRSAPrivateKey(); }
             catch (Exception e) { erro = e; Program.Log("GetRSAPrivateKey falhou: " + e.Message); }
-            if (rsa != null)
+            try
             {
-                // Order of attempts: RSA SHA-256, then ECDSA, then the legacy CSP, then native
-                // CAPI, then RSA SHA-1. algoritmo reports the hash that actually succeeded.
-                try { sig = rsa.SignData(dados, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1); algoritmo = "sha256"; return sig; }
-                catch (Exception e) { erro = e; Program.Log("RSA SHA-256 falhou: " + e.Message); }
-            }
+                if (rsa != null)
+                {
+                    // Order of attempts: RSA SHA-256, then ECDSA, then the legacy CSP, then native
+                    // CAPI, then RSA SHA-1. algoritmo reports the hash that actually succeeded.
+                    try { sig = rsa.SignData(dados, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1); algoritmo = "sha256"; return sig; }
+                    catch (Exception e) { erro = e; Program.Log("RSA SHA-256 falhou: " + e.Message); }
+                }
 
-            ECDsa ecdsa = null;
-            // ECDSA is tried only when no RSA key was obtained.
-            if (rsa == null)
-            {
-                try { ecdsa = c.GetECDsaPrivateKey(); } catch { }
-            }
-            if (ecdsa != null)
-            {
-                try { using (var h = SHA256.Create()) sig = ecdsa.SignHash(h.ComputeHash(dados)); algoritmo = "sha256"; return sig; }
-                catch (Exception e) { erro = e; Program.Log("ECDSA falhou: " + e.Message); }
-            }
+                ECDsa ecdsa = null;
+                // ECDSA is tried only when no RSA key was obtained.
+                if (rsa == null)
+                {
+                    try { ecdsa = c.GetECDsaPrivateKey(); } catch { }
+                }
+                if (ecdsa != null)
+                {
+                    try { using (var h = SHA256.Create()) sig = ecdsa.SignHash(h.ComputeHash(dados)); algoritmo = "sha256"; return sig; }
+                    catch (Exception e) { erro = e; Program.Log("ECDSA falhou: " + e.Message); }
+                }
 
-            // 3) CSP legado: SHA-256 e, se falhar, SHA-1
-            var csp = rsa as RSACryptoServiceProvider;
-            // The RSA key is reused when it already is a CSP key. Otherwise the legacy PrivateKey
-            // property is tried.
-            if (csp == null)
-            {
-                try { csp = c.PrivateKey as RSACryptoServiceProvider; }
-                catch (Exception e) { erro = e; Program.Log("PrivateKey (CAPI) falhou: " + e.Message); }
-            }
-            if (csp != null)
-            {
-                try { using (var h = SHA256.Create()) sig = csp.SignHash(h.ComputeHash(dados), CryptoConfig.MapNameToOID("SHA256")); algoritmo = "sha256"; return sig; }
-                catch (Exception e) { erro = e; Program.Log("CSP SHA-256 falhou: " + e.Message); }
-                try { using (var h = SHA1.Create()) sig = csp.SignHash(h.ComputeHash(dados), CryptoConfig.MapNameToOID("SHA1")); algoritmo = "sha1"; return sig; }
-                catch (Exception e) { erro = e; Program.Log("CSP SHA-1 falhou: " + e.Message); }
-            }
+                // 3) CSP legado: SHA-256 e, se falhar, SHA-1
+                var csp = rsa as RSACryptoServiceProvider;
+                // The RSA key is reused when it already is a CSP key. Otherwise the legacy PrivateKey
+                // property is tried.
+                if (csp == null)
+                {
+                    try { csp = c.PrivateKey as RSACryptoServiceProvider; }
+                    catch (Exception e) { erro = e; Program.Log("PrivateKey (CAPI) falhou: " + e.Message); }
+                }
+                if (csp != null)
+                {
+                    try { using (var h = SHA256.Create()) sig = csp.SignHash(h.ComputeHash(dados), CryptoConfig.MapNameToOID("SHA256")); algoritmo = "sha256"; return sig; }
+                    catch (Exception e) { erro = e; Program.Log("CSP SHA-256 falhou: " + e.Message); }
+                    try { using (var h = SHA1.Create()) sig = csp.SignHash(h.ComputeHash(dados), CryptoConfig.MapNameToOID("SHA1")); algoritmo = "sha1"; return sig; }
+                    catch (Exception e) { erro = e; Program.Log("CSP SHA-1 falhou: " + e.Message); }
+                }
 
-            // 4) CAPI nativo
-            foreach (var tentativa in new[] { "sha256", "sha1" })
-            {
-                try { sig = CapiNativo.Assinar(c, dados, null, tentativa); algoritmo = tentativa; return sig; }
-                catch (Exception e) { erro = e; Program.Log("CAPI nativo " + tentativa + " falhou: " + e.Message); }
-            }
+                // 4) CAPI nativo
+                foreach (var tentativa in new[] { "sha256", "sha1" })
+                {
+                    try { sig = CapiNativo.Assinar(c, dados, null, tentativa); algoritmo = tentativa; return sig; }
+                    catch (Exception e) { erro = e; Program.Log("CAPI nativo " + tentativa + " falhou: " + e.Message); }
+                }
 
-            // 5) SHA-1 pela chave RSA (último recurso)
-            if (rsa != null)
-            {
-                try { sig = rsa.SignData(dados, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1); algoritmo = "sha1"; return sig; }
-                catch (Exception e) { erro = e; Program.Log("RSA SHA-1 falhou: " + e.Message); }
-            }
+                // 5) SHA-1 pela chave RSA (último recurso)
+                if (rsa != null)
+                {
+                    try { sig = rsa.SignData(dados, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1); algoritmo = "sha1"; return sig; }
+                    catch (Exception e) { erro = e; Program.Log("RSA SHA-1 falhou: " + e.Message); }
+                }
 
-            algoritmo = null;
-            throw new CryptographicException(erro != null ? erro.Message : "Não foi possível assinar.");
+                algoritmo = null;
+                throw new CryptographicException(erro != null ? erro.Message : "Não foi possível assinar.");
+            }
+            finally { if (rsa != null) rsa.Dispose(); }
         }
 
         // Assinatura a partir do HASH pronto (atributos assinados), sempre com o
@@ -297,40 +301,44 @@ namespace Cdig
             RSA rsa = null;
             try { rsa = c.GetRSAPrivateKey(); }
             catch (Exception e) { erro = e; Program.Log("GetRSAPrivateKey falhou: " + e.Message); }
-            if (rsa != null)
+            try
             {
-                try { return rsa.SignHash(hash, hn, RSASignaturePadding.Pkcs1); }
-                catch (Exception e) { erro = e; Program.Log("RSA SignHash " + alg + " falhou: " + e.Message); }
-            }
+                if (rsa != null)
+                {
+                    try { return rsa.SignHash(hash, hn, RSASignaturePadding.Pkcs1); }
+                    catch (Exception e) { erro = e; Program.Log("RSA SignHash " + alg + " falhou: " + e.Message); }
+                }
 
-            ECDsa ecdsa = null;
-            if (rsa == null)
-            {
-                try { ecdsa = c.GetECDsaPrivateKey(); } catch { }
-            }
-            if (ecdsa != null) return ecdsa.SignHash(hash);
+                ECDsa ecdsa = null;
+                if (rsa == null)
+                {
+                    try { ecdsa = c.GetECDsaPrivateKey(); } catch { }
+                }
+                if (ecdsa != null) return ecdsa.SignHash(hash);
 
-            var csp = rsa as RSACryptoServiceProvider;
-            if (csp == null)
-            {
-                try { csp = c.PrivateKey as RSACryptoServiceProvider; }
-                catch (Exception e) { erro = e; }
-            }
-            if (csp != null)
-            {
-                try { return csp.SignHash(hash, CryptoConfig.MapNameToOID(alg == "sha512" ? "SHA512" : "SHA256")); }
-                catch (Exception e) { erro = e; Program.Log("CSP SignHash " + alg + " falhou: " + e.Message); }
-            }
+                var csp = rsa as RSACryptoServiceProvider;
+                if (csp == null)
+                {
+                    try { csp = c.PrivateKey as RSACryptoServiceProvider; }
+                    catch (Exception e) { erro = e; }
+                }
+                if (csp != null)
+                {
+                    try { return csp.SignHash(hash, CryptoConfig.MapNameToOID(alg == "sha512" ? "SHA512" : "SHA256")); }
+                    catch (Exception e) { erro = e; Program.Log("CSP SignHash " + alg + " falhou: " + e.Message); }
+                }
 
-            // alg is passed through unchanged here, so the native path resolves it with its own
-            // mapping.
-            try { return CapiNativo.Assinar(c, null, hash, alg); }
-            catch (Exception e) { erro = e; Program.Log("CAPI nativo " + alg + " falhou: " + e.Message); }
+                // alg is passed through unchanged here, so the native path resolves it with its own
+                // mapping.
+                try { return CapiNativo.Assinar(c, null, hash, alg); }
+                catch (Exception e) { erro = e; Program.Log("CAPI nativo " + alg + " falhou: " + e.Message); }
 
-            // Sem recurso a SHA-1 para documentos.
-            throw new CryptographicException((erro != null ? erro.Message : "Não foi possível assinar.")
-                + ". Este certificado/provedor pode não suportar " + alg.ToUpperInvariant()
-                + ", exigido pela ICP-Brasil para documentos.");
+                // Sem recurso a SHA-1 para documentos.
+                throw new CryptographicException((erro != null ? erro.Message : "Não foi possível assinar.")
+                    + ". Este certificado/provedor pode não suportar " + alg.ToUpperInvariant()
+                    + ", exigido pela ICP-Brasil para documentos.");
+            }
+            finally { if (rsa != null) rsa.Dispose(); }
         }
 
         /// <summary>
