@@ -21,12 +21,12 @@ namespace Cdig
 
         // ---- CAPI nativo (fallback quando o CSP do .NET não consegue assinar) ----
         // Vai direto ao par de chaves CAPI do certificado.
+        /// <summary>
+        /// Signs through the certificate's CAPI key handle directly. Callers use it as a late
+        /// fallback after the managed key APIs fail.
+        /// </summary>
         static class CapiNativo
         {
-            /// <summary>
-            /// Signs through the certificate's CAPI key handle directly. Callers use it as a late
-            /// fallback after the managed key APIs fail.
-            /// </summary>
             const uint CALG_SHA1 = 0x00008004;
             const uint CALG_SHA_256 = 0x0000800C;
             const uint CALG_SHA_512 = 0x0000800E, HP_HASHVAL = 2, CERT_NCRYPT_KEY_SPEC = 0xFFFFFFFF;
